@@ -82,10 +82,14 @@ create table StokHareket (
 
 create table HavuzCari (
     ID bigint identity(1,1) primary key,
-    DepoID bigint null
+    DepoID bigint null,
+    MasrafMerkeziID bigint null,
+    MasrafID bigint null
 );
 
 create table HavuzStok (
     ID bigint identity(1,1) primary key,
-    KarsiDepoID bigint null
+    KarsiDepoID bigint null,
+    MasrafMerkeziID bigint null,
+    MasrafID bigint null
 );

@@ -264,7 +264,7 @@ namespace pumaMaliyet
                     return lResult;
                 }
 
-                cmd.CommandText = "if exists (select top 1 * from HavuzCari where DepoID=" + m_lngID.ToString() + ") select 1 else select 0;";
+                cmd.CommandText = "if exists (select top 1 * from HavuzCari where MasrafMerkeziID=" + m_lngID.ToString() + " or MasrafID=" + m_lngID.ToString() + ") select 1 else select 0;";
                 lResult += Convert.ToInt64(cmd.ExecuteScalar());
                 if (lResult > 0)
                 {
@@ -272,7 +272,7 @@ namespace pumaMaliyet
                     return lResult;
                 }
 
-                cmd.CommandText = "if exists (select top 1 * from HavuzStok where KarsiDepoID=" + m_lngID.ToString() + ") select 1 else select 0;";
+                cmd.CommandText = "if exists (select top 1 * from HavuzStok where MasrafMerkeziID=" + m_lngID.ToString() + " or MasrafID=" + m_lngID.ToString() + ") select 1 else select 0;";
                 lResult += Convert.ToInt64(cmd.ExecuteScalar());
             }
             catch

@@ -256,6 +256,8 @@ namespace pumaMaliyet.Tests
                 Assert.Equal(1, m.InUse(scn, trn));
                 Sql(scn, trn, "delete from CariHareket");
                 Sql(scn, trn, "insert into HavuzStok (KarsiDepoID) values (" + m.ID + ")");
+                Assert.Equal(0, m.InUse(scn, trn));
+                Sql(scn, trn, "insert into HavuzStok (MasrafID) values (" + m.ID + ")");
                 Assert.Equal(1, m.InUse(scn, trn));
             }, false);
         }
