@@ -183,9 +183,7 @@ namespace pumaMaliyet
         }
         public long InUse(SqlConnection scn, SqlTransaction trn)
         {
-            long lngInUse = 0;
-
-            return lngInUse;
+            return 0;
         }
         public pumaSistem.ResultInfo Delete(
             SqlConnection scn,
